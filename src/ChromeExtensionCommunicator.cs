@@ -138,6 +138,9 @@ namespace WebRecorder.ChromeExtensionHost
             }
             catch (Exception ex)
             {
+                // The error is the waiting client's reply, so its timeout must not fire later on
+                // the next client.
+                StopExtensionTimeoutTimer();
                 SendMessageToPipeServer("Exception occured while trying to read message from chrome extension. Exception: " + ex);
 
                 // Resumes reading after an error; repeated failures each add another stack frame.
@@ -185,13 +188,14 @@ namespace WebRecorder.ChromeExtensionHost
         {
             if (!string.IsNullOrEmpty(e.Message))
             {
-                chromeNativeMessagingIO.Write(e.Message);
-
                 //our C# process is running async and we are not directly waiting for C#'s response.
                 //If we don't recieve it after some time, tell the pipe server to close connection and start listening again
+                //Started before the write, so a quick reply finds this timer to stop.
                 extensionTimeoutTimer = new Timer(ResponseTimeoutIntervalInMilliseconds);
                 extensionTimeoutTimer.Elapsed += OnExtensionResponseExtensionTimeout;
                 extensionTimeoutTimer.Start();
+
+                chromeNativeMessagingIO.Write(e.Message);
 
             }
             else
