@@ -24,6 +24,11 @@ namespace WebRecorder.ChromeExtensionHost
         private static ChromeNativeMessagingIO chromeNativeMessagingIO;//for comunication with the Chrome extension
         private static Timer extensionTimeoutTimer;
         private static bool shouldProcessShotDown = false;
+        /// <summary>
+        /// Held while a reply is written to the pipe client and the pipe is reset, so the read loop
+        /// and the timeout do not do so at the same time.
+        /// </summary>
+        private static readonly object pipeLock = new object();
 
         
         private static readonly Logger logger = LogManager.GetCurrentClassLogger();
@@ -154,20 +159,23 @@ namespace WebRecorder.ChromeExtensionHost
         /// </summary>
         private static void SendMessageToPipeServer(string message)
         {
-            try
+            lock (pipeLock)
             {
-                pipeServer.WriteMessageToClient(message);
-            }
-            finally
-            {
-                //the pipe server has to be reinitialized to listen for the next client
-                if (!shouldProcessShotDown)
+                try
                 {
-                    // A new pipe instance is created after every message so the next client
-                    // connection can be accepted.
-                    ReinitializePipeServer();
+                    pipeServer.WriteMessageToClient(message);
                 }
+                finally
+                {
+                    //the pipe server has to be reinitialized to listen for the next client
+                    if (!shouldProcessShotDown)
+                    {
+                        // A new pipe instance is created after every message so the next client
+                        // connection can be accepted.
+                        ReinitializePipeServer();
+                    }
 
+                }
             }
 
         }
@@ -213,11 +221,20 @@ namespace WebRecorder.ChromeExtensionHost
         private static void OnExtensionResponseExtensionTimeout(object source, ElapsedEventArgs e)
         {
             // Timer events run on a thread-pool thread, so this handler can run at the same time
-            // as the read loop.
-            extensionTimeoutTimer.Stop();
-            extensionTimeoutTimer.Elapsed -= OnExtensionResponseExtensionTimeout;
-            pipeServer.WriteMessageToClient("ERROR (ChromeExtensionCommunicator): Response timeout, No response from chrome extension.");
-            ReinitializePipeServer();
+            // as the read loop; the lock keeps them apart.
+            lock (pipeLock)
+            {
+                // A reply that came in while this event was on its way has stopped the timer and
+                // has already been relayed.
+                if (!((Timer)source).Enabled)
+                {
+                    return;
+                }
+                extensionTimeoutTimer.Stop();
+                extensionTimeoutTimer.Elapsed -= OnExtensionResponseExtensionTimeout;
+                pipeServer.WriteMessageToClient("ERROR (ChromeExtensionCommunicator): Response timeout, No response from chrome extension.");
+                ReinitializePipeServer();
+            }
         }
 
     }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Text;
+using System.Threading.Tasks;
 
 using NLog;
 
@@ -14,6 +15,11 @@ namespace WebRecorder.ChromeExtensionHost
     public class PipeServer
     {
         private readonly string pipeName;
+
+        /// <summary>
+        /// Time, in milliseconds, before a pipe that could not be created or started is tried again.
+        /// </summary>
+        private const int RetryDelayInMilliseconds = 1000;
         
         private readonly Logger logger = LogManager.GetCurrentClassLogger();
 
@@ -55,13 +61,13 @@ namespace WebRecorder.ChromeExtensionHost
                     PipeOptions.Asynchronous);
 
                 logger.Info("Begin waiting for client to connect");
-                pipeServerStream.BeginWaitForConnection(ClientConnected, null);
+                pipeServerStream.BeginWaitForConnection(ClientConnected, pipeServerStream);
             }
             catch (Exception)
             {
-                // Any failure to create or start listening retries immediately, with no limit on
-                // attempts.
-                ListenForPipeClient();
+                // Any failure to create or start listening is tried again after a delay, with no
+                // limit on attempts, from a thread-pool thread so the stack does not grow.
+                Task.Delay(RetryDelayInMilliseconds).ContinueWith(task => ListenForPipeClient());
             }
 
         }
@@ -75,9 +81,10 @@ namespace WebRecorder.ChromeExtensionHost
 
             try
             {
-                // Throws ObjectDisposedException if the stream was closed while waiting; that case
+                // Ends the wait on the stream it was begun on, which a reset may have replaced since.
+                // Throws ObjectDisposedException if that stream was closed while waiting; that case
                 // is logged and not retried.
-                pipeServerStream.EndWaitForConnection(ar);
+                ((NamedPipeServerStream)ar.AsyncState).EndWaitForConnection(ar);
 
                 WaitToReadMessageFromClient();
 

@@ -26,11 +26,12 @@ namespace WebRecorder.ChromeExtensionHost
 
         /// <summary>
         /// Begins waiting for a client; the callback runs once one is accepted, or once this
-        /// instance is closed.
+        /// instance is closed, with a result that carries <paramref name="state"/>.
         /// </summary>
         public IAsyncResult BeginWaitForConnection(AsyncCallback callback, object state)
         {
-            var connection = WaitForConnectionAsync();
+            var connection = WaitForConnectionAsync().ContinueWith((task, _) => task.GetAwaiter().GetResult(), state,
+                TaskScheduler.Default);
             connection.ContinueWith(task => callback?.Invoke(task), TaskScheduler.Default);
             return connection;
         }
