@@ -37,7 +37,7 @@ namespace WebRecorder.ChromeExtensionHost
             stdout.WriteByte((byte)((encodedMessage.Length >> 24) & 0xFF));
             // The header counts encoded bytes, not characters, so multi-byte characters are
             // measured correctly.
-            stdout.Write(encodedMessage, 0, (int)encodedMessage.Length);
+            stdout.Write(encodedMessage, 0, encodedMessage.Length);
             // Flushing makes the browser receive the whole frame now instead of waiting on
             // buffered output.
             stdout.Flush();
