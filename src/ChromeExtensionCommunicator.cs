@@ -185,7 +185,7 @@ namespace WebRecorder.ChromeExtensionHost
             if (extensionTimeoutTimer != null)
             {
                 extensionTimeoutTimer.Stop();
-                extensionTimeoutTimer.Elapsed -= OnExtensionResponseExtensionTimeout;
+                extensionTimeoutTimer.Elapsed -= OnExtensionResponseTimeout;
             }
         }
 
@@ -200,7 +200,7 @@ namespace WebRecorder.ChromeExtensionHost
                 //If we don't recieve it after some time, tell the pipe server to close connection and start listening again
                 //Started before the write, so a quick reply finds this timer to stop.
                 extensionTimeoutTimer = new Timer(ResponseTimeoutIntervalInMilliseconds);
-                extensionTimeoutTimer.Elapsed += OnExtensionResponseExtensionTimeout;
+                extensionTimeoutTimer.Elapsed += OnExtensionResponseTimeout;
                 extensionTimeoutTimer.Start();
 
                 chromeNativeMessagingIO.Write(e.Message);
@@ -218,7 +218,7 @@ namespace WebRecorder.ChromeExtensionHost
         /// <summary>
         /// Invoked when the chrome extension did not respond in time
         /// </summary>
-        private static void OnExtensionResponseExtensionTimeout(object source, ElapsedEventArgs e)
+        private static void OnExtensionResponseTimeout(object source, ElapsedEventArgs e)
         {
             // Timer events run on a thread-pool thread, so this handler can run at the same time
             // as the read loop; the lock keeps them apart.
@@ -231,7 +231,7 @@ namespace WebRecorder.ChromeExtensionHost
                     return;
                 }
                 extensionTimeoutTimer.Stop();
-                extensionTimeoutTimer.Elapsed -= OnExtensionResponseExtensionTimeout;
+                extensionTimeoutTimer.Elapsed -= OnExtensionResponseTimeout;
                 pipeServer.WriteMessageToClient("ERROR (ChromeExtensionCommunicator): Response timeout, No response from chrome extension.");
                 ReinitializePipeServer();
             }
